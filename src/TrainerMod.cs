@@ -11,6 +11,7 @@
 using MelonLoader;
 using System;
 using UnityEngine;
+[assembly: MelonInfo(typeof(VolcanoPrincessTrainer.TrainerMod), "TrainerMod", "1.1.0", "阿木")]
 
 namespace VolcanoPrincessTrainer;
 
