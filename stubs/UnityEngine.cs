@@ -213,21 +213,14 @@ public sealed class GameObject : Object
     public T AddComponent<T>() where T : Component, new() => new T { gameObject = this };
 }
 
+/// <summary>
+/// Keeps no pixels: there is no renderer to draw or upload them.
+/// </summary>
 public sealed class Texture2D : Object
 {
-    private readonly Color[] _pixels;
-    private readonly int _width;
+    public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
 
-    public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-    {
-        _width = width;
-        _pixels = new Color[width * height];
-    }
-
-    public void SetPixel(int x, int y, Color color) => _pixels[y * _width + x] = color;
-    /// <summary>
-    /// Nothing to upload: there is no renderer.
-    /// </summary>
+    public void SetPixel(int x, int y, Color color) { }
     public void Apply() { }
 }
 
