@@ -102,7 +102,8 @@ public sealed class TrainerMod : MelonMod
     private bool _cursorVisible;
     private CursorLockMode _cursorLock;
     /// <summary>
-    /// Tab index; 0 and 1 are both pages of the entry list and are kept equal to _entryPage.
+    /// Tab index; 0 and 1 are both tabs of the entry list and follow _entryPage, whose third page
+    /// keeps tab 1.
     /// </summary>
     private int _page;
     private int _entryPage;
@@ -212,10 +213,11 @@ public sealed class TrainerMod : MelonMod
         }
 
         // Top-ups run even when the panel is closed, and the cap is written before the current
-        // energy, in the same order ToggleInfiniteEnergy uses.
-        if (_infiniteCoin) WriteCoin(99999);
-        if (_infiniteEnergy) { WriteMaxEnergy(520); WriteEnergy(520); }
-        if (_infiniteMood) WriteMood(100);
+        // energy, in the same order ToggleInfiniteEnergy uses. With no save loaded each one throws
+        // and is skipped until a save is loaded.
+        if (_infiniteCoin) try { WriteCoin(99999); } catch { }
+        if (_infiniteEnergy) try { WriteMaxEnergy(520); WriteEnergy(520); } catch { }
+        if (_infiniteMood) try { WriteMood(100); } catch { }
     }
 
     /// <summary>
@@ -448,12 +450,12 @@ public sealed class TrainerMod : MelonMod
         float bottomY=top+height-108;
         GUI.Label(new Rect(left + 206, bottomY + 5, width - 234, 30), _message, _text!);
         GUI.Label(new Rect(left + 28, top + height - 64, width - 56, 52), "数值会直接写入当前存档；部分原生页面会在下一次界面刷新时显示。\n请谨慎修改，多存档，以避免坏档。", _notice!);
-        const int pageCount=2;
-        // Wraps around: from page 0, (0 + 2 - 1) % 2 gives page 1. It also moves the highlighted
-        // tab.
-        if (GUI.Button(new Rect(left+28,bottomY,42,38),"‹",_button!)) { _entryPage=(_entryPage+pageCount-1)%pageCount; _page=_entryPage; }
+        int pageCount=(_entries.Length+pageSize-1)/pageSize;
+        // Wraps around: from page 0, (0 + 3 - 1) % 3 gives page 2, the last. It also moves the
+        // highlighted tab; page 2 keeps the second tab.
+        if (GUI.Button(new Rect(left+28,bottomY,42,38),"‹",_button!)) { _entryPage=(_entryPage+pageCount-1)%pageCount; _page=Mathf.Min(_entryPage,1); }
         GUI.Label(new Rect(left+80,bottomY+5,90,28),(_entryPage+1)+" / "+pageCount,_text!);
-        if (GUI.Button(new Rect(left+142,bottomY,42,38),"›",_button!)) { _entryPage=(_entryPage+1)%pageCount; _page=_entryPage; }
+        if (GUI.Button(new Rect(left+142,bottomY,42,38),"›",_button!)) { _entryPage=(_entryPage+1)%pageCount; _page=Mathf.Min(_entryPage,1); }
     }
 
     private void DrawGlobalSwitches(float x, float y, float availableWidth)
@@ -533,6 +535,9 @@ public sealed class TrainerMod : MelonMod
     private void DrawCreative(float left, float top, float width, float bodyTop, float height)
     {
         float x=left+24, contentWidth=width-48;
+        // While the confirmation is open the controls beneath it are disabled, so a click inside it
+        // reaches only its own buttons.
+        GUI.enabled=!_confirmFullRelease;
         string modeText=_creativeFull?"完全解放模式已开启":"创造模式";
         GUI.Label(new Rect(x,bodyTop,contentWidth-330,38),modeText+"  ·  请多存档！",_text!);
         // Clicking only opens the confirmation while full mode is off; once on, the button does
@@ -593,6 +598,7 @@ public sealed class TrainerMod : MelonMod
         GUI.color=new Color(0,0,0,0.72f);
         GUI.Box(new Rect(0,0,Screen.width,Screen.height),GUIContent.none,_row!);
         GUI.color=Color.white;
+        GUI.enabled=true;
         float modalWidth=Mathf.Min(760,width-80),modalHeight=278;
         float modalLeft=(Screen.width-modalWidth)*0.5f,modalTop=(Screen.height-modalHeight)*0.5f;
         GUI.Box(new Rect(modalLeft,modalTop,modalWidth,modalHeight),GUIContent.none,_panel!);

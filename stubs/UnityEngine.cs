@@ -152,7 +152,7 @@ public static class GUI
     private static bool Clicked(Rect position)
     {
         Event? e = Event.current;
-        if (e == null || e.type != EventType.MouseDown || !position.Contains(e.mousePosition)) return false;
+        if (e == null || !enabled || e.type != EventType.MouseDown || !position.Contains(e.mousePosition)) return false;
         e.Use();
         return true;
     }

@@ -119,9 +119,13 @@ public sealed class JobTests : IDisposable
     {
         Open();
         Click("女儿属性");
-        Assert.True(Shows("力量倾向")); Assert.True(Shows("2 / 2"));
+        Assert.True(Shows("力量倾向")); Assert.True(Shows("2 / 3"));
         Click("›");
-        Assert.True(Shows("金币")); Assert.True(Shows("1 / 2"));
+        Assert.True(Shows("当前 70 · 0~2147483647")); Assert.True(Shows("3 / 3"));
+        Click("›");
+        Assert.True(Shows("金币")); Assert.True(Shows("1 / 3"));
+        Click("‹");
+        Assert.True(Shows("魅力（基础）"));
         Click("‹");
         Click("10", "力量倾向");
         Run("key Delete", "type 15");
@@ -303,6 +307,9 @@ public sealed class JobTests : IDisposable
         Click("创造模式");
         Click("创造模式完全解放模式 [谨慎使用]");
         Assert.True(Shows("开启创造模式完全解放模式"));
+        // 木剑's "+1" lies under the modal's text: the click reaches neither.
+        Click("+1", "木剑");
+        Assert.DoesNotContain("木剑:", GameSave.Text());
         Click("取消");
         Assert.False(Shows("开启创造模式完全解放模式")); Assert.True(Shows("当前列表 9 件物品"));
         Click("创造模式完全解放模式 [谨慎使用]");
