@@ -544,7 +544,7 @@ public sealed class TrainerMod : MelonMod
         // nothing.
         if (GUI.Button(new Rect(x+contentWidth-300,bodyTop,300,38),_creativeFull?"完全解放模式已开启":"创造模式完全解放模式 [谨慎使用]",_creativeFull?_activeTab!:_accent!) && !_creativeFull)
             _confirmFullRelease=true;
-        GUI.Label(new Rect(x,bodyTop+48,contentWidth,24),_itemMessage(),_muted!);
+        GUI.Label(new Rect(x,bodyTop+48,contentWidth,24),ItemSummary(),_muted!);
 
         const int perPage=8;
         // Same paging rule as the favour list, with rows 68 pixels apart instead of 76.
@@ -582,7 +582,7 @@ public sealed class TrainerMod : MelonMod
     /// <summary>
     /// Summary line for the item tab, based only on how many items passed the filter.
     /// </summary>
-    private string _itemMessage()
+    private string ItemSummary()
     {
         if (_creativeItems.Length==0)
             return "请先载入一个游戏存档";
