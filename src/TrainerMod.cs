@@ -105,7 +105,7 @@ public sealed class TrainerMod : MelonMod
     /// Tab index; 0 and 1 are both tabs of the entry list and follow _entryPage, whose third page
     /// keeps tab 1.
     /// </summary>
-    private int _page;
+    private int _tabIndex;
     private int _entryPage;
     private int _favoritePage;
     private int _creativePage;
@@ -318,7 +318,7 @@ public sealed class TrainerMod : MelonMod
         Cursor.visible = true;
         Cursor.lockState = CursorLockMode.None;
         _visible = true;
-        _page = 0;
+        _tabIndex = 0;
         _entryPage = 0;
         ReadCurrentValues();
         RefreshFavorites();
@@ -400,21 +400,21 @@ public sealed class TrainerMod : MelonMod
         // Four equal tabs. At width 1180, tabWidth is 276, each button is 268 wide and they start
         // 276 apart.
         float tabTop = top + 114, tabWidth = (width - 76) / 4, gap = tabWidth + 8;
-        // Both entry tabs set _entryPage along with _page, so the pager and ApplyPage act on the
+        // Both entry tabs set _entryPage along with _tabIndex, so the pager and ApplyPage act on the
         // same eight rows.
-        if (GUI.Button(new Rect(left + 28, tabTop, tabWidth - 8, 46), "基础资源", _page == 0 ? _activeTab! : _tab!)) { _page = 0; _entryPage = 0; }
-        if (GUI.Button(new Rect(left + 28 + gap, tabTop, tabWidth - 8, 46), "女儿属性", _page == 1 ? _activeTab! : _tab!)) { _page = 1; _entryPage = 1; }
-        if (GUI.Button(new Rect(left + 28 + gap * 2, tabTop, tabWidth - 8, 46), "NPC 好感", _page == 2 ? _activeTab! : _tab!)) _page = 2;
-        if (GUI.Button(new Rect(left + 28 + gap * 3, tabTop, tabWidth - 8, 46), "创造模式", _page == 3 ? _activeTab! : _tab!)) _page = 3;
+        if (GUI.Button(new Rect(left + 28, tabTop, tabWidth - 8, 46), "基础资源", _tabIndex == 0 ? _activeTab! : _tab!)) { _tabIndex = 0; _entryPage = 0; }
+        if (GUI.Button(new Rect(left + 28 + gap, tabTop, tabWidth - 8, 46), "女儿属性", _tabIndex == 1 ? _activeTab! : _tab!)) { _tabIndex = 1; _entryPage = 1; }
+        if (GUI.Button(new Rect(left + 28 + gap * 2, tabTop, tabWidth - 8, 46), "NPC 好感", _tabIndex == 2 ? _activeTab! : _tab!)) _tabIndex = 2;
+        if (GUI.Button(new Rect(left + 28 + gap * 3, tabTop, tabWidth - 8, 46), "创造模式", _tabIndex == 3 ? _activeTab! : _tab!)) _tabIndex = 3;
 
         float actionTop = tabTop + 56;
-        if (_page < 2)
+        if (_tabIndex < 2)
         {
             if (GUI.Button(new Rect(left + 28, actionTop, 160, 46), "应用本页", _accent!)) ApplyPage();
             if (GUI.Button(new Rect(left + 198, actionTop, 160, 46), "读取当前值", _button!)) ReadCurrentValues();
             if (GUI.Button(new Rect(left + 368, actionTop, 160, 46), "解除全部锁定", _button!)) UnlockAll();
         }
-        else if (_page == 2)
+        else if (_tabIndex == 2)
         {
             if (GUI.Button(new Rect(left + 28, actionTop, 160, 46), "读取当前值", _button!)) RefreshFavorites();
         }
@@ -423,13 +423,13 @@ public sealed class TrainerMod : MelonMod
         float contentTop = switchTop + 52;
         // The NPC and item tabs draw their own bodies and footers and return before the entry
         // grid.
-        if (_page == 2)
+        if (_tabIndex == 2)
         {
             DrawFavorites(left, top, width, contentTop, height);
             DrawFooter(left, top, width, height, "关系数据来自当前存档，未载入存档时不会写入。");
             return;
         }
-        if (_page == 3)
+        if (_tabIndex == 3)
         {
             DrawCreative(left, top, width, contentTop, height);
             return;
@@ -453,9 +453,9 @@ public sealed class TrainerMod : MelonMod
         int pageCount=(_entries.Length+pageSize-1)/pageSize;
         // Wraps around: from page 0, (0 + 3 - 1) % 3 gives page 2, the last. It also moves the
         // highlighted tab; page 2 keeps the second tab.
-        if (GUI.Button(new Rect(left+28,bottomY,42,38),"‹",_button!)) { _entryPage=(_entryPage+pageCount-1)%pageCount; _page=Mathf.Min(_entryPage,1); }
+        if (GUI.Button(new Rect(left+28,bottomY,42,38),"‹",_button!)) { _entryPage=(_entryPage+pageCount-1)%pageCount; _tabIndex=Mathf.Min(_entryPage,1); }
         GUI.Label(new Rect(left+80,bottomY+5,90,28),(_entryPage+1)+" / "+pageCount,_text!);
-        if (GUI.Button(new Rect(left+142,bottomY,42,38),"›",_button!)) { _entryPage=(_entryPage+1)%pageCount; _page=Mathf.Min(_entryPage,1); }
+        if (GUI.Button(new Rect(left+142,bottomY,42,38),"›",_button!)) { _entryPage=(_entryPage+1)%pageCount; _tabIndex=Mathf.Min(_entryPage,1); }
     }
 
     private void DrawGlobalSwitches(float x, float y, float availableWidth)
