@@ -286,7 +286,7 @@ public sealed class TrainerMod : MelonMod
         entries[next++]=new Entry("灵感",()=>DauSys.Inspiration(),target=>WriteInspiration(target),()=>new Limit(0,int.MaxValue));
         // A field rather than an Add call, so it is assigned directly through WriteDirect, which
         // always reports success.
-        entries[next++]=new Entry("耐心",()=>DauSys.patient,target=>WriteDirect(()=>DauSys.patient=target,target),()=>new Limit(0,int.MaxValue));
+        entries[next++]=new Entry("耐心",()=>DauSys.patient,target=>WriteDirect(()=>DauSys.patient=target),()=>new Limit(0,int.MaxValue));
         entries[next++]=new Entry("名望",()=>DauSys.Fame(),target=>WriteFame(target),()=>new Limit(0,int.MaxValue));
         entries[next++]=new Entry("恋爱值",()=>DauSys.Lover(),target=>WriteLover(target),()=>new Limit(0,int.MaxValue));
         entries[next++]=new Entry("黑暗值",()=>DauSys.Darkness(),target=>WriteDarkness(target),()=>new Limit(0,int.MaxValue));
@@ -752,7 +752,7 @@ public sealed class TrainerMod : MelonMod
     /// <summary>
     /// Wraps a plain assignment so it fits the Write delegate shape; it cannot report failure.
     /// </summary>
-    private static bool WriteDirect(Action action,int target)
+    private static bool WriteDirect(Action action)
     {
         action();
         return true;
