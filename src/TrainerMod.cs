@@ -476,12 +476,12 @@ public sealed class TrainerMod : MelonMod
     private void DrawGlobalSwitch(float x, float y, float width, string label, bool currentValue, int kind)
     {
         float badgeWidth = 42;
-            bool requested=GUI.Toggle(new Rect(x,y,width-badgeWidth-8,42),currentValue,label,_lock!);
-            GUI.Box(new Rect(x+width-badgeWidth,y+9,badgeWidth,24),requested?"ON":"OFF",requested?_onBadge!:_offBadge!);
-            if (requested==currentValue) return;
-            if (kind==0) ToggleInfiniteCoin(requested);
-            else if (kind==1) ToggleInfiniteEnergy(requested);
-            else ToggleInfiniteMood(requested);
+        bool requested=GUI.Toggle(new Rect(x,y,width-badgeWidth-8,42),currentValue,label,_lock!);
+        GUI.Box(new Rect(x+width-badgeWidth,y+9,badgeWidth,24),requested?"ON":"OFF",requested?_onBadge!:_offBadge!);
+        if (requested==currentValue) return;
+        if (kind==0) ToggleInfiniteCoin(requested);
+        else if (kind==1) ToggleInfiniteEnergy(requested);
+        else ToggleInfiniteMood(requested);
     }
 
     /// <summary>
