@@ -438,14 +438,13 @@ public sealed class TrainerMod : MelonMod
         int pageSize = 8;
         int firstIndex = _entryPage * pageSize;
         int visibleCount = Mathf.Min(pageSize, _entries.Length - firstIndex);
-        float rowTop = contentTop;
         float rowWidth = (width - 76) * 0.5f;
         for (int offset = 0; offset < visibleCount; offset++)
         {
             // Offsets 0 to 3 fill the left column and 4 to 7 the right. Offset 5 lands in column
             // 1, row 1.
             int column=offset/4, rowIndex=offset%4;
-            DrawEntry(_entries[firstIndex+offset], left+28+column*(rowWidth+20), rowTop+rowIndex*76, rowWidth);
+            DrawEntry(_entries[firstIndex+offset], left+28+column*(rowWidth+20), contentTop+rowIndex*76, rowWidth);
         }
         float bottomY=top+height-108;
         GUI.Label(new Rect(left + 206, bottomY + 5, width - 234, 30), _message, _text!);
